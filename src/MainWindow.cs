@@ -56,6 +56,10 @@ namespace BatlaLauncher
         string presenceState = "";
         string lastToken = "";
         readonly Dictionary<int, Bitmap> mapThumbs = new Dictionary<int, Bitmap>();
+        const string DefaultServer = "http://localhost:5080";
+        static readonly HttpClient Http = new HttpClient();
+        bool signedIn;
+        bool updFound;
 
         public MainWindow()
         {
@@ -79,6 +83,10 @@ namespace BatlaLauncher
         }
 
         IBrush C(string key) => (IBrush)this.FindResource(key)!;
+
+        TextBlock Note(string text, string colorKey) => new TextBlock { Text = text, Foreground = C(colorKey), TextWrapping = TextWrapping.Wrap };
+
+        Border Card(Control child) => new Border { Background = C("Card"), BorderBrush = C("Ink"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(16), Child = child };
 
         void Say(string text)
         {
@@ -105,6 +113,7 @@ namespace BatlaLauncher
         static double Dbl(JsonElement o, string key) => o.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : 0;
         static bool Yes(JsonElement o, string key) => o.TryGetProperty(key, out var v)
             && (v.ValueKind == JsonValueKind.True || (v.ValueKind == JsonValueKind.Number && v.GetInt32() != 0));
+        static string Str(JsonElement o, string key) => o.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
         // имя из словаря в ответе сервера с запасным вариантом — на случай, если
         // у сервера нет этих таблиц
@@ -133,6 +142,45 @@ namespace BatlaLauncher
             2 => Loc.T("cls.scout"),
             _ => Loc.T("cls.soldier"),
         };
+
+        void ShowSection(string name)
+        {
+            section = name;
+            PlayPage.IsVisible = name == "play";
+            HistoryPage.IsVisible = name == "history";
+            if (name == "history") _ = LoadHistory();
+        }
+
+        void OnShowHistory(object? sender, RoutedEventArgs e) => ShowSection("history");
+        void OnHideHistory(object? sender, RoutedEventArgs e) => ShowSection("play");
+
+        async Task LoadNews()
+        {
+            try
+            {
+                var root = JsonDocument.Parse(await Http.GetStringAsync(Server + "/launcher/news")).RootElement;
+                if (!Yes(root, "ok")) throw new IOException(Str(root, "error"));
+                ServerLine.Text = Loc.T("server.online", Host);
+                NewsList.Children.Clear();
+                if (root.TryGetProperty("news", out var arr) && arr.ValueKind == JsonValueKind.Array)
+                    foreach (var n in arr.EnumerateArray()) NewsList.Children.Add(NewsCard(n));
+                if (NewsList.Children.Count == 0) NewsList.Children.Add(Note(Loc.T("news.empty"), "Dim"));
+            }
+            catch (Exception e)
+            {
+                NewsList.Children.Clear();
+                NewsList.Children.Add(Note(Loc.T("news.failed", e.Message), "Red"));
+            }
+        }
+
+        Border NewsCard(JsonElement n)
+        {
+            var s = new StackPanel { Spacing = 4 };
+            s.Children.Add(new TextBlock { Text = Str(n, "title"), FontSize = 15, FontWeight = FontWeight.Bold, Foreground = C("Text"), TextWrapping = TextWrapping.Wrap });
+            s.Children.Add(Note(Str(n, "text"), "Muted"));
+            s.Children.Add(new TextBlock { Text = Ago(Dbl(n, "ts")), FontSize = 11.5, Foreground = C("Dim") });
+            return Card(s);
+        }
 
         async Task LoadHistory()
         {
@@ -212,7 +260,7 @@ namespace BatlaLauncher
             var left = new StackPanel { Spacing = 4, VerticalAlignment = VerticalAlignment.Center };
             left.Children.Add(new TextBlock { Text = NameOf(root, "maps", Int(m, "map"), Loc.T("hist.map")) + " · " + NameOf(root, "modes", Int(m, "mode"), Loc.T("hist.mode")), FontSize = 15, FontWeight = FontWeight.Bold, Foreground = C("Text"), TextWrapping = TextWrapping.Wrap });
             var bits = ClassName(Int(m, "cls")) + " · " + Ago(Dbl(m, "ts"));
-            if (Int(m, "damage") > 0) bits += $" · {Loc.T("")} {Int(m, "damage")}";
+            if (Int(m, "damage") > 0) bits += $" · {Loc.T("hist.dmgshort")} {Int(m, "damage")}";
             if (Int(m, "score") > 0) bits += $" · {Loc.T("hist.score")} {Int(m, "score")}";
             left.Children.Add(new TextBlock { Text = bits, FontSize = 12.5, Foreground = C("Muted"), TextWrapping = TextWrapping.Wrap });
             Grid.SetColumn(left, 1);
@@ -228,6 +276,23 @@ namespace BatlaLauncher
             Grid.SetColumn(right, 2);
             grid.Children.Add(right);
             return new Border { Background = C("Card"), BorderBrush = C("Ink"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(12), Padding = new Thickness(14, 11), Child = grid };
+        }
+
+        static (string, string) Outcome(JsonElement m) =>
+            Yes(m, "live") ? (Loc.T("hist.live"), "Dim") : Yes(m, "won") ? (Loc.T("hist.won"), "Lime") : (Loc.T("hist.lost"), "Red");
+
+        void FillStats(JsonElement? totals)
+        {
+            if (totals is { } t && Int(t, "games") > 0) { StatsBox.Child = TotalsCard(t); return; }
+            var s = new StackPanel { Spacing = 4 };
+            s.Children.Add(new TextBlock { Text = Loc.T("stat.empty"), FontSize = 16, FontWeight = FontWeight.Bold, Foreground = C("Text") });
+            s.Children.Add(Note(Loc.T("stat.emptyhint"), "Muted"));
+            StatsBox.Child = Card(s);
+        }
+
+        void FillRecent(JsonElement arr, JsonElement root)
+        {
+            foreach (var m in arr.EnumerateArray().Take(3)) RecentList.Children.Add(MatchCard(m, root));
         }
 
         // ── аватар на сервере ──
@@ -253,6 +318,13 @@ namespace BatlaLauncher
             AvaStatus.Text = text;
             AvaStatus.Foreground = C(colorKey);
             AvaStatus.IsVisible = text.Length > 0;
+        }
+
+        void PromoSay(string text, string colorKey)
+        {
+            PromoStatus.Text = text;
+            PromoStatus.Foreground = C(colorKey);
+            PromoStatus.IsVisible = text.Length > 0;
         }
 
         async void OnPickAvatar(object sender, RoutedEventArgs e)
@@ -390,12 +462,7 @@ namespace BatlaLauncher
                 Directory.CreateDirectory(work);
                 var zip = Path.Combine(work, "update.zip");
                 var url = Str(info, "url") is { Length: > 0 } u ? u : "/Batla-mac.zip";
-                using (var resp = await Http.GetAsync(Server + url, HttpCompletionOption.ResponseHeadersRead))
-                {
-                    resp.EnsureSuccessStatusCode();
-                    await using var fs = File.Create(zip);
-                    await resp.Content.CopyToAsync(fs);
-                }
+                await Download(Server + url, zip);
                 var ditto = Process.Start(new ProcessStartInfo("/usr/bin/ditto", new[] { "-x", "-k", zip, work }) { UseShellExecute = false })!;
                 await ditto.WaitForExitAsync();
                 if (ditto.ExitCode != 0) throw new IOException($"ditto вернул {ditto.ExitCode}");
@@ -431,6 +498,69 @@ namespace BatlaLauncher
                 Bar.IsVisible = false;
                 PlayButton.IsEnabled = true;
             }
+        }
+
+        // Windows: новый exe качается рядом, старый уходит в .old, новый запускается
+        async Task CheckWinUpdate(string self)
+        {
+            var fresh = self + ".new";
+            try
+            {
+                var info = JsonDocument.Parse(await Http.GetStringAsync(Server + "/launcher/version?os=win")).RootElement;
+                var want = Str(info, "md5");
+                if (!Yes(info, "ok") || want.Length == 0 || Md5(self) == want) return;
+                Say(Loc.T("status.updating"));
+                updFound = true;
+                Bar.IsVisible = true;
+                Bar.IsIndeterminate = true;
+                PlayButton.IsEnabled = false;
+                await Download(Server + (Str(info, "url") is { Length: > 0 } u ? u : "/BatlaLauncher.exe"), fresh);
+                if (Md5(fresh) != want)
+                {
+                    Say(Loc.T("status.update.broken"));
+                    updError = Loc.T("status.update.broken");
+                    return;
+                }
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(fresh, File.GetUnixFileMode(self));
+                File.Move(self, self + ".old", true);
+                try { File.Move(fresh, self); }
+                catch { File.Move(self + ".old", self); throw; }
+                Process.Start(new ProcessStartInfo(self) { UseShellExecute = false });
+                Close();
+            }
+            catch (Exception ex)
+            {
+                Say(Loc.T("status.update.failed", ex.Message));
+                updError = ex.Message;
+            }
+            finally
+            {
+                try { File.Delete(fresh); } catch { }
+                Bar.IsVisible = false;
+                PlayButton.IsEnabled = true;
+            }
+        }
+
+        async Task CheckSelfUpdate()
+        {
+            updFound = false;
+            updError = "";
+            if (MacBundle is { } bundle) await CheckMacUpdate(bundle);
+            else if (SelfPath is { } self) await CheckWinUpdate(self);
+        }
+
+        static async Task Download(string url, string file)
+        {
+            using var resp = await Http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+            resp.EnsureSuccessStatusCode();
+            await using var fs = File.Create(file);
+            await resp.Content.CopyToAsync(fs);
+        }
+
+        static string Md5(string file)
+        {
+            using var f = File.OpenRead(file);
+            return Convert.ToHexStringLower(System.Security.Cryptography.MD5.HashData(f));
         }
     }
 }
