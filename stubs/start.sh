@@ -7,8 +7,9 @@ export XDG_RUNTIME_DIR="${XDG_RUNTIME_DIR:-/tmp}"
 for p in src stubs/server stubs/discord; do dotnet build "$p" -v q -o "build/$(basename "$p")"; done
 mkdir -p build/builds
 dotnet build/server/StubServer.dll --urls http://localhost:5080 --builds build/builds &
+server=$!
 dotnet build/discord/StubDiscord.dll &
-trap 'kill $(jobs -p) 2>/dev/null' EXIT
+trap 'kill $server $! 2>/dev/null' EXIT
 echo http://localhost:5080 > build/src/server.txt
 echo "$PWD/stubs/game" > build/src/game.txt
 build/src/BatlaLauncher

@@ -190,7 +190,7 @@ public class LauncherTests : IAsyncLifetime
         Get<ComboBox>(w, "LangBox").SelectedIndex = 1;
         Assert.Equal("0", File.ReadAllText(Beside("lang.txt")));
         Assert.Equal("SIGN IN", Label(w, "PlayButton"));
-        Assert.Equal("Medium", ((ComboBoxItem)Get<ComboBox>(w, "QualityBox").SelectedItem!).Content);
+        Assert.Equal("Medium", ((TextBlock)((ComboBoxItem)Get<ComboBox>(w, "QualityBox").SelectedItem!).Content!).Text);
         Assert.StartsWith("Launcher ", w.Title);
         var again = Open();
         Assert.Equal(1, Get<ComboBox>(again, "LangBox").SelectedIndex);
