@@ -168,6 +168,7 @@ namespace BatlaLauncher
             }
             catch (Exception e)
             {
+                ServerLine.Text = Loc.T("server.unchecked", Host);
                 NewsList.Children.Clear();
                 NewsList.Children.Add(Note(Loc.T("news.failed", e.Message), "Red"));
             }
