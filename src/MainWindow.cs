@@ -29,8 +29,7 @@ namespace BatlaLauncher
             {
                 try
                 {
-                    var dir = Path.GetDirectoryName(Environment.ProcessPath) ?? ".";
-                    var f = Path.Combine(dir, "server.txt");
+                    var f = Beside("server.txt");
                     if (File.Exists(f))
                     {
                         var s = File.ReadAllText(f).Trim();
@@ -65,7 +64,7 @@ namespace BatlaLauncher
         {
             InitializeComponent();
             SetupSocial();
-            ServerLine.Text = Loc.T("server.unchecked", Server.Replace("https://", "").Replace("http://", ""));
+            ServerLine.Text = Loc.T("server.unchecked", Host);
             Loc.Lang = ReadLang();
             SetupGraphics();
             LangBox.SelectedIndex = Loc.Lang == "0" ? 1 : 0;
