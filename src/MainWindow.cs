@@ -33,7 +33,7 @@ namespace BatlaLauncher
                     if (File.Exists(f))
                     {
                         var s = File.ReadAllText(f).Trim();
-                        if (s.Length > 0) return s.StartsWith("http") ? s.TrimEnd('/') : "http://" + s.TrimEnd('/');
+                        if (s.Length > 0) return s.StartsWith("http") ? s.TrimEnd('/') : "https://" + s.TrimEnd('/');
                     }
                 }
                 catch { }
@@ -361,10 +361,14 @@ namespace BatlaLauncher
         async void OnDropAvatar(object sender, RoutedEventArgs e)
         {
             if (!signedIn) { AvaSay(Loc.T("hist.signin"), "Red"); return; }
-            var r = await Ask("/launcher/avatar", new Dictionary<string, object?> { ["data"] = "" });
-            if (!Ok(r)) { AvaSay(r != null && Str(r.Value, "error") is { Length: > 0 } err ? err : Loc.T("adm.refused"), "Red"); return; }
-            await ShowAvatar("");
-            AvaSay(Loc.T("ava.dropped"), "Lime");
+            try
+            {
+                var r = await Ask("/launcher/avatar", new Dictionary<string, object?> { ["data"] = "" });
+                if (!Ok(r)) { AvaSay(r != null && Str(r.Value, "error") is { Length: > 0 } err ? err : Loc.T("adm.refused"), "Red"); return; }
+                await ShowAvatar("");
+                AvaSay(Loc.T("ava.dropped"), "Lime");
+            }
+            catch (Exception ex) { AvaSay(ex.Message, "Red"); }
         }
 
         // Enter в поле — то же, что кнопка

@@ -1,4 +1,6 @@
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
@@ -91,6 +93,15 @@ public class LauncherTests : IAsyncLifetime
         var down = Open();
         await Until(() => Texts(down, "NewsList").StartsWith(Loc.T("news.failed", "")));
         Assert.Equal(Loc.T("server.unchecked", url[7..]), Text(down, "ServerLine"));
+        var bare = new TcpListener(IPAddress.Loopback, 0);
+        bare.Start();
+        File.WriteAllText(Beside("server.txt"), "127.0.0.1:" + ((IPEndPoint)bare.LocalEndpoint).Port);
+        Open();
+        using var client = await bare.AcceptTcpClientAsync();
+        var first = new byte[1];
+        await client.GetStream().ReadExactlyAsync(first);
+        Assert.Equal(0x16, first[0]); // TLS handshake, not plain HTTP
+        bare.Stop();
     }
 
     [AvaloniaFact]
@@ -160,6 +171,11 @@ public class LauncherTests : IAsyncLifetime
         await Ask("/launcher/avatar", new { login = "ivan", token, name = "a.png", data = png });
         var w = await SignedIn("ivan", "batla123");
         await Until(() => Get<Control>(w, "AvatarBig").IsVisible && Get<Control>(w, "AvatarBox").IsVisible);
+        File.WriteAllText(Beside("server.txt"), url + "/gone"); // 404 with no JSON
+        Click(w, "AvaDrop");
+        await Until(() => Text(w, "AvaStatus").Length > 0);
+        Assert.True(Get<Control>(w, "AvatarBig").IsVisible);
+        File.WriteAllText(Beside("server.txt"), url);
         Click(w, "AvaDrop");
         await Until(() => Text(w, "AvaStatus") == Loc.T("ava.dropped"));
         Assert.False(Get<Control>(w, "AvatarBig").IsVisible);
