@@ -93,7 +93,7 @@ public class LauncherTests : IAsyncLifetime
         var down = Open();
         await Until(() => Texts(down, "NewsList").StartsWith(Loc.T("news.failed", "")));
         Assert.Equal(Loc.T("server.unchecked", url[7..]), Text(down, "ServerLine"));
-        var bare = new TcpListener(IPAddress.Loopback, 0);
+        using var bare = new TcpListener(IPAddress.Loopback, 0);
         bare.Start();
         File.WriteAllText(Beside("server.txt"), "127.0.0.1:" + ((IPEndPoint)bare.LocalEndpoint).Port);
         Open();
@@ -101,7 +101,6 @@ public class LauncherTests : IAsyncLifetime
         var first = new byte[1];
         await client.GetStream().ReadExactlyAsync(first);
         Assert.Equal(0x16, first[0]); // TLS handshake, not plain HTTP
-        bare.Stop();
     }
 
     [AvaloniaFact]
