@@ -1,22 +1,22 @@
 namespace BatlaLauncher;
 
-// Todos os textos do lançador, em russo e em inglês.
+// Все тексты лаунчера, на русском и на английском.
 
 internal static class Loc
 {
-    // "0" é inglês, qualquer outro código dá russo.
+    // "0" — английский, любой другой код — русский.
     public static string Lang = "1";
 
-    /// Devolve o texto do atual idioma. Sem tradução – a própria chave.
+    /// Текст на текущем языке. Нет перевода — сам ключ.
     public static string T(string key)
     {
         return Words.TryGetValue(key, out var w) ? (Lang == "0" ? w.En : w.Ru) : key;
     }
 
-    /// String.Format com tradução por trás da chave do texto.
+    /// String.Format над переводом ключа.
     public static string T(string key, params object[] args) => string.Format(T(key), args);
 
-    // Valor = (russo, inglês).
+    // Значение = (русский, английский).
     private static readonly System.Collections.Generic.Dictionary<string, (string Ru, string En)> Words = new()
     {
         ["title.version"] = ("Лаунчер {0}", "Launcher {0}"),
