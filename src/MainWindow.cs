@@ -102,8 +102,7 @@ namespace BatlaLauncher
             if (extra != null) foreach (var kv in extra) body[kv.Key] = kv.Value;
             using var resp = await Http.PostAsync(Server + path,
                 new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"));
-            var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-            return doc.RootElement.Clone();
+            return JsonDocument.Parse(await resp.Content.ReadAsStringAsync()).RootElement.Clone();
         }
 
         static bool Ok(JsonElement? r) => r.HasValue && r.Value.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True;
@@ -199,8 +198,7 @@ namespace BatlaLauncher
                 var r = await Ask("/launcher/matches", new Dictionary<string, object?> { ["limit"] = 50 });
                 if (!Ok(r))
                 {
-                    HistList.Children.Add(Note((r != null ? Str(r.Value, "error") : null)?.Length > 0
-                        ? r!.Value.GetProperty("error").GetString()! : Loc.T("adm.refused"), "Red"));
+                    HistList.Children.Add(Note(r != null && Str(r.Value, "error") is { Length: > 0 } err ? err : Loc.T("adm.refused"), "Red"));
                     return;
                 }
                 var root = r!.Value;
